@@ -1,0 +1,9 @@
+using System;
+
+namespace ZENRATOR.Qlm.PublicClient.Dtos;
+
+public sealed record SubscriptionExpiryResult(
+    bool Found,
+    DateTimeOffset? ExpiryDate,
+    string? ErrorMessage,
+    string RawServerResponse);

@@ -1,0 +1,6 @@
+namespace ZENRATOR.NetworkLicenseManager.Ui.Services;
+
+public interface IInstallationGuideLauncher
+{
+    Task<bool> OpenAsync(CancellationToken ct = default);
+}

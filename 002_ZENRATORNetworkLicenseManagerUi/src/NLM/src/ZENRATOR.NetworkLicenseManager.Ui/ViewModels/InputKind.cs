@@ -1,0 +1,9 @@
+namespace ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
+
+internal enum InputKind
+{
+    Empty,
+    Key,
+    Path,
+    Invalid,
+}

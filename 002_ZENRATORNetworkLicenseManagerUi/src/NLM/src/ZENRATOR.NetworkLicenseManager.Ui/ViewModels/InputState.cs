@@ -1,0 +1,11 @@
+namespace ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
+
+internal enum InputState
+{
+    Empty,
+    TooShort,
+    Ready,
+    Validating,
+    Valid,
+    Invalid,
+}
