@@ -1,0 +1,86 @@
+namespace ZENRATOR.NetworkLicenseManager.Core.Licensing;
+
+/// <summary>A seat-pool file as read, with the SHA-256 of its bytes.</summary>
+public sealed record SeatPoolSnapshot(string ContentHash, QlmFloatingLicensesDocument Document);
+
+public sealed record SeatPoolReadResult(bool Success, SeatPoolSnapshot? Snapshot, string? ErrorMessage);
+
+public enum MutationFailureReason
+{
+    None,
+
+    /// <summary>The file changed since the caller read it.</summary>
+    ContentHashMismatch,
+
+    /// <summary>The node to remove is no longer in the pool.</summary>
+    NodeNotFound,
+
+    /// <summary>The file could not be read or written.</summary>
+    IoError,
+}
+
+public sealed record SeatPoolMutationResult(bool Success, MutationFailureReason Reason, string? ErrorMessage);
+
+/// <summary>Reads seat pools and releases seats from them, refusing to overwrite a file that changed meanwhile.</summary>
+public interface ISeatPoolMutator
+{
+    Task<SeatPoolReadResult> ReadSnapshotAsync(string xmlPath, CancellationToken ct);
+
+    Task<SeatPoolMutationResult> RemoveNodeAsync(string xmlPath, string computerId, string? expectedHash, CancellationToken ct);
+}
+
+internal sealed class SeatPoolMutator : ISeatPoolMutator
+{
+    private static readonly SemaphoreSlim WriteGate = new(1, 1);
+
+    public async Task<SeatPoolReadResult> ReadSnapshotAsync(string xmlPath, CancellationToken ct)
+    {
+        try
+        {
+            var bytes = await File.ReadAllBytesAsync(xmlPath, ct).ConfigureAwait(false);
+            return new SeatPoolReadResult(true, new SeatPoolSnapshot(SeatPoolXml.Hash(bytes), SeatPoolXml.Parse(bytes)), null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            return new SeatPoolReadResult(false, null, $"Could not read the seat-pool file {xmlPath}: {ex.Message}");
+        }
+    }
+
+    public async Task<SeatPoolMutationResult> RemoveNodeAsync(string xmlPath, string computerId, string? expectedHash, CancellationToken ct)
+    {
+        await WriteGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var read = await ReadSnapshotAsync(xmlPath, ct).ConfigureAwait(false);
+            if (read.Snapshot is null)
+            {
+                return new SeatPoolMutationResult(false, MutationFailureReason.IoError, read.ErrorMessage);
+            }
+
+            if (expectedHash is not null && !string.Equals(expectedHash, read.Snapshot.ContentHash, StringComparison.OrdinalIgnoreCase))
+            {
+                return new SeatPoolMutationResult(false, MutationFailureReason.ContentHashMismatch, "The seat-pool file changed since it was read.");
+            }
+
+            var document = read.Snapshot.Document;
+            var nodes = document.Nodes ?? Array.Empty<QlmFloatingLicensesNode>();
+            var kept = nodes.Where(n => !string.Equals(n.Name, computerId, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (kept.Length == nodes.Length)
+            {
+                return new SeatPoolMutationResult(false, MutationFailureReason.NodeNotFound, $"No seat for {computerId} is in the pool.");
+            }
+
+            document.Nodes = kept;
+            SeatPoolXml.Write(xmlPath, document);
+            return new SeatPoolMutationResult(true, MutationFailureReason.None, null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return new SeatPoolMutationResult(false, MutationFailureReason.IoError, $"Could not write the seat-pool file {xmlPath}: {ex.Message}");
+        }
+        finally
+        {
+            WriteGate.Release();
+        }
+    }
+}
