@@ -26,7 +26,7 @@ public static class NetworkLicenseActivator
             var fileLogProvider = new FileLogProvider();
             services.AddSingleton(fileLogProvider);
 
-            var minimumLogLevel = LogLevelResolver.Resolve();
+            var minimumLogLevel = LogLevelResolver.Resolve(null);
             services.AddLogging(builder => builder
                 .SetMinimumLevel(minimumLogLevel)
                 .AddFilter("Microsoft", LogLevel.Warning)
@@ -58,7 +58,7 @@ public static class NetworkLicenseActivator
             provider.GetRequiredService<Core.NwSessionContext>().LaunchMode = "lm-launched";
 
             // Write the session-start header once.
-            provider.GetRequiredService<SessionHeaderWriter>().WriteSessionStart(isValidated: false, keyActiveCount: 0);
+            provider.GetRequiredService<SessionHeaderWriter>().WriteSessionStart(full: false, initDurationMs: 0);
 
             var lifecycle = provider.GetRequiredService<LogSubmissionLifecycleService>();
 

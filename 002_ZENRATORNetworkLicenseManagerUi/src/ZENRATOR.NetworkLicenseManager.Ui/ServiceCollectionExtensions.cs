@@ -16,6 +16,26 @@ public static class ServiceCollectionExtensions
         this IServiceCollection services,
         Action<NetworkLicenseManagerOptions> configureOptions)
     {
+        services.AddNetworkLicenseManagerViewModels(configureOptions);
+        services.TryAddTransient<ActivationWindow>(sp => new ActivationWindow(
+            sp.GetRequiredService<ActivationTabViewModel>(),
+            sp.GetRequiredService<ConsentRibbonViewModel>()));
+        services.TryAddTransient<MainWindow>(sp => new MainWindow(
+            sp.GetRequiredService<MainViewModel>(),
+            sp.GetRequiredService<ConsentRibbonViewModel>()));
+
+        return services;
+    }
+
+    /// <summary>
+    /// Everything <see cref="AddZenratorNetworkLicenseManagerUi"/> registers but the two windows: the
+    /// graph the view models run on. Split out so it can be built where the WPF assemblies cannot be
+    /// loaded (the tests on Linux).
+    /// </summary>
+    internal static IServiceCollection AddNetworkLicenseManagerViewModels(
+        this IServiceCollection services,
+        Action<NetworkLicenseManagerOptions> configureOptions)
+    {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configureOptions);
 
@@ -41,12 +61,6 @@ public static class ServiceCollectionExtensions
         services.TryAddTransient<SettingsViewModel>();
         services.TryAddTransient<MainViewModel>();
         services.TryAddTransient<ConsentRibbonViewModel>();
-        services.TryAddTransient<ActivationWindow>(sp => new ActivationWindow(
-            sp.GetRequiredService<ActivationTabViewModel>(),
-            sp.GetRequiredService<ConsentRibbonViewModel>()));
-        services.TryAddTransient<MainWindow>(sp => new MainWindow(
-            sp.GetRequiredService<MainViewModel>(),
-            sp.GetRequiredService<ConsentRibbonViewModel>()));
 
         return services;
     }

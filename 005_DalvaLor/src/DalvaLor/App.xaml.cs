@@ -57,7 +57,7 @@ public partial class App : Application
                 .AddFilter("ZENRATOR.Qlm", LogLevel.Warning)
                 .AddProvider(fileLogProvider);
             });
-            appServices.AddDalvaLorUi(opts =>
+            appServices.AddZenratorNetworkLicenseManagerUi(opts =>
             {
                 // Route the manager's own logs into the same directory the file logger writes to.
                 opts.LogDirectory = fileLogProvider.LogDirectory;

@@ -376,7 +376,7 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
                         ProductName: _latestDescriptor.ProductName,
                         MajorVersion: actualMajor,
                         MinorVersion: actualMinor,
-                        ActivatedAt: DateTimeOffset.Now));
+                        LastActivatedAt: DateTimeOffset.Now));
                 }
                 catch (Exception histEx)
                 {

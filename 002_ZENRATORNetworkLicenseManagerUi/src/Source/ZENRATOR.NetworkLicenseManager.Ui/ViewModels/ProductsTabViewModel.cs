@@ -292,7 +292,7 @@ internal sealed partial class ProductsTabViewModel : ObservableObject
             ProductName: InferProductName(xmlPath),
             MajorVersion: (int)document.MajorVersion,
             MinorVersion: (int)document.MinorVersion,
-            Activated: DateTimeOffset.Now);
+            LastActivatedAt: DateTimeOffset.Now);
 
         _historyStore.Add(entry);
         Refresh();

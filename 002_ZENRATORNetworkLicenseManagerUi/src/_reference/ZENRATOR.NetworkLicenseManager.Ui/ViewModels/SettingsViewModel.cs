@@ -5,7 +5,7 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZENRATOR.NetworkLicenseManager.Core;
-using ZENRATOR.NetworkLicenseManager.Core.VersionDetection;
+using ZENRATOR.Qlm.Runtime;
 using ZENRATOR.NetworkLicenseManager.Ui.Services;
 using ZENRATOR.Qlm.Contracts.Providers;
 using Microsoft.Extensions.Logging;
@@ -126,6 +126,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
             // A version lookup that completes without throwing counts as
             // "server reachable".
             var version = await _versionClient.GetLatestVersionAsync(
+                new Uri(LicenseServerUrl),
                 PingProbeProductId,
                 PingProbeMajorVersion,
                 PingProbeMinorVersion,

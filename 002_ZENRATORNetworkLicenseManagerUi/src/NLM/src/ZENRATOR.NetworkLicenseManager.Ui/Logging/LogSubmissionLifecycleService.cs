@@ -263,10 +263,10 @@ internal sealed class LogSubmissionLifecycleService
         try
         {
             var record = _recordBuilder.BuildEventRecord(
-                level: "INFO",
-                component: nameof(LogSubmissionLifecycleService),
+                logLevel: "INFO",
+                logCategory: nameof(LogSubmissionLifecycleService),
                 message: BuildBootMessage(),
-                timestamp: DateTime.UtcNow.ToString("o"),
+                capturedAtUtc: DateTime.UtcNow.ToString("o"),
                 null);
             _buffer.Append(record);
         }

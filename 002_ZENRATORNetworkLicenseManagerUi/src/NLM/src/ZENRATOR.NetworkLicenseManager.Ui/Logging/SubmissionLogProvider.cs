@@ -73,7 +73,7 @@ internal sealed class SubmissionLogProvider : ILoggerProvider, ISupportExternalS
                 return;
             }
 
-            var level = logLevel == LogLevel.Critical ? "FATAL" : "ERROR";
+            var level = LogGrammar.LevelToken(logLevel);
             var logMessage = exception is null
                 ? message
                 : $"{message} | {exception.GetType().FullName}: {exception.Message}";

@@ -1,0 +1,59 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using ZENRATOR.NetworkLicenseManager.Core.Telemetry;
+using ZENRATOR.NetworkLicenseManager.Ui;
+
+namespace ZENRATOR.Tests;
+
+/// <summary>
+/// The NLM container as the program builds it (<c>AddZenratorNetworkLicenseManagerUi</c>, less the two
+/// windows, whose WPF base types cannot load here), its data folder in a temporary folder and its
+/// licence server on a loopback server that refuses every request.
+/// </summary>
+public sealed class NlmHost : IDisposable
+{
+    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null)
+    {
+        Root = Directory.CreateTempSubdirectory("zenrator-nlm-").FullName;
+        NwProgramDataPaths.Root = Root;
+        Ingestion = new LoopbackServer(ingestion ?? (_ => new Reply(200)));
+        Environment.SetEnvironmentVariable("ZENRATOR_INGEST_BASE_URL", Ingestion.BaseAddress.ToString());
+        var services = new ServiceCollection();
+        services.AddLogging(b => b.AddProvider(Log));
+        services.AddNetworkLicenseManagerViewModels(o =>
+        {
+            o.QlmPublicBaseAddress = LicenceServer.BaseAddress.ToString();
+            o.LogDirectory = Root;
+        });
+        Environment.SetEnvironmentVariable("ZENRATOR_INGEST_BASE_URL", null);
+        Services = services.BuildServiceProvider();
+    }
+
+    public string Root { get; }
+
+    public LoopbackServer LicenceServer { get; } = new();
+
+    public LoopbackServer Ingestion { get; }
+
+    public CapturingLoggerProvider Log { get; } = new();
+
+    public ServiceProvider Services { get; }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>Writes a file under the data folder and returns its path.</summary>
+    public string File(string name, string content)
+    {
+        var path = Path.Combine(Root, name);
+        System.IO.File.WriteAllText(path, content);
+        return path;
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        LicenceServer.Dispose();
+        Ingestion.Dispose();
+        Directory.Delete(Root, recursive: true);
+    }
+}
