@@ -12,7 +12,7 @@ namespace ZENRATOR.Tests;
 /// </summary>
 public sealed class NlmHost : IDisposable
 {
-    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null)
+    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null, Action<IServiceCollection>? before = null)
     {
         Root = Directory.CreateTempSubdirectory("zenrator-nlm-").FullName;
         NwProgramDataPaths.Root = Root;
@@ -20,6 +20,7 @@ public sealed class NlmHost : IDisposable
         Environment.SetEnvironmentVariable("ZENRATOR_INGEST_BASE_URL", Ingestion.BaseAddress.ToString());
         var services = new ServiceCollection();
         services.AddLogging(b => b.AddProvider(Log));
+        before?.Invoke(services);
         services.AddNetworkLicenseManagerViewModels(o =>
         {
             o.QlmPublicBaseAddress = LicenceServer.BaseAddress.ToString();
@@ -47,6 +48,17 @@ public sealed class NlmHost : IDisposable
         var path = Path.Combine(Root, name);
         System.IO.File.WriteAllText(path, content);
         return path;
+    }
+
+    /// <summary>Waits up to five seconds for <paramref name="condition"/>.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(condition());
     }
 
     public void Dispose()
