@@ -66,6 +66,13 @@ public sealed class NlmHost : IDisposable
         Services.Dispose();
         LicenceServer.Dispose();
         Ingestion.Dispose();
-        Directory.Delete(Root, recursive: true);
+        try
+        {
+            Directory.Delete(Root, recursive: true);
+        }
+        catch (IOException)
+        {
+            // A debounced background validation may still be writing its log row.
+        }
     }
 }
