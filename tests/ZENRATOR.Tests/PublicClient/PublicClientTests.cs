@@ -3,6 +3,8 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using ZENRATOR.Qlm.Contracts.Providers;
 using ZENRATOR.Qlm.Contracts.Headers;
 using ZENRATOR.Qlm.PublicClient;
 using ZENRATOR.Qlm.PublicClient.Auth;
@@ -89,6 +91,27 @@ public sealed class PublicClientTests
         Assert.NotNull(requests[1].Headers["EncryptionKey"]);
         Assert.Equal("/v27/public/version/latest", requests[2].Path);
         Assert.Null(requests[2].Headers["EncryptionKey"]);
+    }
+
+    [Fact]
+    public async Task A_failing_computer_id_is_sent_empty_and_logged_once_and_the_legacy_version_stamped_on_request()
+    {
+        using var server = new LoopbackServer();
+        var log = new CapturingLoggerProvider();
+        var client = Client(server, o => { o.UseEncryptionKey("s"); o.StampLegacyLmVersion = true; }, s =>
+        {
+            s.AddLogging(b => b.AddProvider(log));
+            s.AddSingleton<IComputerIdProvider>(new FailingId());
+        });
+
+        await Assert.ThrowsAsync<PublicClientHttpException>(() => client.GetLicenseInfoAsync("KEY"));
+        await Assert.ThrowsAsync<PublicClientHttpException>(() => client.GetLicenseInfoAsync("KEY"));
+
+        var request = server.Requests.First();
+        Assert.Equal("", request.Headers[ZenratorHeaderNames.ComputerId]);
+        Assert.Equal(request.Headers[ZenratorHeaderNames.QlmVersion], request.Headers[ZenratorHeaderNames.LegacyLmVersion]);
+        var error = Assert.Single(log.Rows, r => r.Level == LogLevel.Error);
+        Assert.Contains("InvalidOperationException: no hardware", error.Message);
     }
 
     [Fact]
@@ -194,6 +217,11 @@ public sealed class PublicClientTests
     internal sealed class FixedSeedSource(InstallCredential credential) : IInstallSeedSource
     {
         public Task<InstallCredential> GetAsync(CancellationToken ct) => Task.FromResult(credential);
+    }
+
+    private sealed class FailingId : IComputerIdProvider
+    {
+        public string GetComputerId() => throw new InvalidOperationException("no hardware");
     }
 
     private sealed class RecordingEmitter : IAnalyticsEmitter
