@@ -12,9 +12,10 @@ namespace ZENRATOR.Tests;
 /// </summary>
 public sealed class NlmHost : IDisposable
 {
-    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null, Action<IServiceCollection>? before = null)
+    /// <param name="root">The data folder of an earlier host, to start the program again on it.</param>
+    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null, Action<IServiceCollection>? before = null, string? root = null)
     {
-        Root = Directory.CreateTempSubdirectory("zenrator-nlm-").FullName;
+        Root = root ?? Directory.CreateTempSubdirectory("zenrator-nlm-").FullName;
         NwProgramDataPaths.Root = Root;
         Ingestion = new LoopbackServer(ingestion ?? (_ => new Reply(200)));
         Environment.SetEnvironmentVariable("ZENRATOR_INGEST_BASE_URL", Ingestion.BaseAddress.ToString());

@@ -1,14 +1,15 @@
+using ZENRATOR.Qlm.Contracts.Providers;
+
 namespace ZENRATOR.NetworkLicenseManager.Core;
 
 /// <summary>
 /// The NLM run's session identity, stamped on every log scope: one <see cref="SessionId"/> per
-/// process, the launch mode, and the launching host's session when it passed one.
+/// process (the licence client's <c>X-ZENRATOR-Session-Id</c>), the launch mode, and the launching
+/// host's session when it passed one.
 /// </summary>
 public sealed class NwSessionContext
 {
-    private static readonly string ProcessSessionId = Guid.NewGuid().ToString("D");
-
-    public string SessionId => ProcessSessionId;
+    public string SessionId => new ProcessLicenseSessionProvider().SessionId;
 
     /// <summary><c>standalone</c>, or <c>lm-launched</c> when a host started the NLM.</summary>
     public string LaunchMode { get; set; } = "standalone";
@@ -27,7 +28,8 @@ public sealed class NetworkLicenseManagerOptions
 
     /// <summary>
     /// The licence server address the public client uses. Left empty, it is read from
-    /// <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>, else the client's default.
+    /// <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>, else <c>ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL</c>, else the
+    /// client's default.
     /// </summary>
     public string QlmPublicBaseAddress { get; set; } = string.Empty;
 }

@@ -24,8 +24,8 @@ public static class ServiceCollectionExtensions
 
     /// <summary>
     /// Registers the NLM core: the licence server client (address from the options, else
-    /// <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>; key from <c>ZENRATOR_QLM_ENCRYPTION_KEY</c>), the WMI
-    /// computer id, the log transport (ingestion address from <c>ZENRATOR_INGEST_BASE_URL</c>), the
+    /// <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>, else <c>ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL</c>; key from
+    /// <c>ZENRATOR_QLM_ENCRYPTION_KEY</c>), the WMI computer id, the log transport (ingestion address from <c>ZENRATOR_INGEST_BASE_URL</c>), the
     /// QLM version client and the activation, seat-pool, registry, link and analytics services.
     /// </summary>
     public static IServiceCollection AddNetworkLicenseActivator(
@@ -39,7 +39,9 @@ public static class ServiceCollectionExtensions
         configure(options);
         if (string.IsNullOrWhiteSpace(options.QlmPublicBaseAddress))
         {
-            options.QlmPublicBaseAddress = Setting("ZENRATOR_QLM_PUBLIC_BASE_URL") ?? PublicClientOptions.Default.ToString();
+            options.QlmPublicBaseAddress = Setting("ZENRATOR_QLM_PUBLIC_BASE_URL")
+                ?? Setting("ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL")
+                ?? PublicClientOptions.Default.ToString();
         }
 
         services.AddLogging();
@@ -58,7 +60,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton(transport);
         services.TryAddSingleton<SubmissionBuffer>();
         services.TryAddSingleton<LogsClient>();
-        services.TryAddSingleton<IInstallSeedStore, InMemoryInstallSeedStore>();
+        services.TryAddSingleton<IInstallSeedStore, FileInstallSeedStore>();
         services.TryAddSingleton<LogEventRecordBuilder>();
         services.TryAddSingleton<ILogSubmissionContext, DefaultLogSubmissionContext>();
 

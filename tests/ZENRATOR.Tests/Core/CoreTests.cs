@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ZENRATOR.Analytics.Client;
+using ZENRATOR.Licensing.Transport;
 using ZENRATOR.NetworkLicenseManager.Core;
 using ZENRATOR.NetworkLicenseManager.Core.Activation;
 using ZENRATOR.NetworkLicenseManager.Core.Licensing;
@@ -112,7 +114,7 @@ public sealed class CoreTests : IDisposable
     public async Task Seat_pool_reads_and_removes_a_node_only_from_the_file_it_read()
     {
         var mutator = Get<ISeatPoolMutator>();
-        var path = Pool();
+        var path = Pool(content: PoolXml.Replace("<Nodes>", "<Vendor Site=\"HQ\" /><Nodes>"));
 
         var read = await mutator.ReadSnapshotAsync(path, default);
         Assert.True(read.Success);
@@ -123,6 +125,7 @@ public sealed class CoreTests : IDisposable
         var after = await mutator.ReadSnapshotAsync(path, default);
         Assert.Equal(new[] { "PC-B" }, after.Snapshot!.Document.Nodes!.Select(n => n.Name));
         Assert.Equal("AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-F", after.Snapshot.Document.ActivationKey);
+        Assert.Contains("<Vendor Site=\"HQ\" />", File.ReadAllText(path));
 
         var stale = await mutator.RemoveNodeAsync(path, "PC-B", read.Snapshot.ContentHash, default);
         Assert.Equal(MutationFailureReason.ContentHashMismatch, stale.Reason);
@@ -186,16 +189,39 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
-    public async Task Release_event_reaches_the_log_with_hashed_identity()
+    public async Task Release_event_reaches_the_log_and_the_submission_buffer_with_hashed_identity()
     {
-        await Get<IAnalyticsClient>().EmitReleaseAsync(
+        using var host = new NlmHost();
+        await host.Get<IAnalyticsClient>().EmitReleaseAsync(
             new ReleaseEvent("KEY", "PC-A", 2, DateTimeOffset.UnixEpoch, "1.0", true, 1), default);
 
-        var row = Assert.Single(_log.Rows, r => r.EventName == "ANALYTICS");
+        var row = Assert.Single(host.Log.Rows, r => r.EventName == "ANALYTICS");
         Assert.Equal(LogLevel.Information, row.Level);
-        Assert.Equal("seat_released", row.Scope["event"]);
-        Assert.Equal("1", row.Scope["seats_remaining"]);
-        Assert.DoesNotContain(row.Scope.Values, v => Equals(v, "PC-A") || Equals(v, "KEY"));
-        Assert.Empty(_server.Requests);
+        var message = Assert.Single(
+            host.Get<SubmissionBuffer>().PeekBatch(100).Select(b => JsonDocument.Parse(b.Json).RootElement.GetProperty("message").GetString()!),
+            m => m.StartsWith("ANALYTICS | ", StringComparison.Ordinal));
+        Assert.Contains("event=seat_released", message);
+        Assert.Contains("product_id=2", message);
+        Assert.Contains("seats_remaining=1", message);
+        Assert.DoesNotContain("=PC-A", message);
+        Assert.DoesNotContain("=KEY", message);
+        Assert.Empty(host.LicenceServer.Requests);
+    }
+
+    [Fact]
+    public async Task Without_an_address_option_or_setting_the_legacy_address_alias_is_used()
+    {
+        Environment.SetEnvironmentVariable("ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL", _server.BaseAddress.ToString());
+        try
+        {
+            using var provider = new ServiceCollection().AddNetworkLicenseActivator(_ => { }).BuildServiceProvider();
+            await provider.GetRequiredService<IActivationKeyValidator>().ValidateAsync("AAAAABBBBBCCCCCDDDDDEEEEEF", default);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL", null);
+        }
+
+        Assert.Single(_server.Requests);
     }
 }

@@ -110,7 +110,8 @@ public sealed class ProductsTests : IDisposable
         Assert.Equal(1, row.SeatsInUse);
         Assert.DoesNotContain("PC-B", File.ReadAllText(row.XmlPath));
         var release = Assert.Single(_host.Log.Rows, r => r.EventName == "ANALYTICS");
-        Assert.Equal(("false", "1"), (release.Scope["is_current_machine"], release.Scope["seats_remaining"]));
+        Assert.Contains("is_current_machine=false", release.Message);
+        Assert.Contains("seats_remaining=1", release.Message);
     }
 
     [Fact]

@@ -75,6 +75,25 @@ public sealed class SettingsAndLoggingTests
     }
 
     [Fact]
+    public async Task After_a_restart_the_drain_sends_the_seed_the_first_run_registered()
+    {
+        using var first = new NlmHost();
+        Assert.True(await first.Get<LogSubmissionLifecycleService>().TryEnsureFirstContactAsync("KEY"));
+        var seed = JsonDocument.Parse(Assert.Single(first.Ingestion.Requests).Body).RootElement.GetProperty("seedHex").GetString();
+
+        using var second = new NlmHost(root: first.Root);
+        var lifecycle = second.Get<LogSubmissionLifecycleService>();
+        Assert.True(await lifecycle.TryEnsureFirstContactAsync("KEY"));
+        lifecycle.DrainOnClose(TimeSpan.FromSeconds(5));
+
+        Assert.Empty(Buffered(second));
+        var drained = Assert.Single(second.Ingestion.Requests);
+        Assert.Equal("/v1/logs/events", drained.Path);
+        Assert.Matches("^[0-9a-f]{40}$", seed);
+        Assert.Equal(seed, drained.Headers[LogsClient.InstallSeedHeaderName]);
+    }
+
+    [Fact]
     public async Task Drain_keeps_the_buffer_until_registered_then_deletes_sent_and_dead_letters_rejected_batches()
     {
         var rejectEvents = false;

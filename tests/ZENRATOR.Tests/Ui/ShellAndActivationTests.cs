@@ -1,3 +1,4 @@
+using ZENRATOR.NetworkLicenseManager.Core;
 using ZENRATOR.NetworkLicenseManager.Ui.Services;
 using ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 using ZENRATOR.Tests.Core;
@@ -78,6 +79,8 @@ public sealed class ShellAndActivationTests : IDisposable
         Assert.Equal(LoopbackServer.RefusalMessage, tab.ValidationMessage);
         Assert.True(tab.HasValidationDetail);
         Assert.False(tab.ActivateCommand.CanExecute(null));
-        Assert.Contains("\"activationKey\":\"AAAAABBBBBCCCCCDDDDDEEEEEF\"", _host.LicenceServer.Requests.First().Body);
+        var request = _host.LicenceServer.Requests.First();
+        Assert.Contains("\"activationKey\":\"AAAAABBBBBCCCCCDDDDDEEEEEF\"", request.Body);
+        Assert.Equal(_host.Get<NwSessionContext>().SessionId, request.Headers["X-ZENRATOR-Session-Id"]);
     }
 }

@@ -1,3 +1,5 @@
+using System.Xml.Linq;
+
 namespace ZENRATOR.NetworkLicenseManager.Core.Licensing;
 
 /// <summary>A seat-pool file as read, with the SHA-256 of its bytes.</summary>
@@ -62,16 +64,18 @@ internal sealed class SeatPoolMutator : ISeatPoolMutator
                 return new SeatPoolMutationResult(false, MutationFailureReason.ContentHashMismatch, "The seat-pool file changed since it was read.");
             }
 
-            var document = read.Snapshot.Document;
-            var nodes = document.Nodes ?? Array.Empty<QlmFloatingLicensesNode>();
-            var kept = nodes.Where(n => !string.Equals(n.Name, computerId, StringComparison.OrdinalIgnoreCase)).ToArray();
-            if (kept.Length == nodes.Length)
+            // Remove the node(s) from the file's own XML, so what the model does not hold is kept.
+            var xml = XDocument.Load(xmlPath);
+            var matches = xml.Root?.Element("Nodes")?.Elements("Node")
+                .Where(n => string.Equals((string?)n.Attribute("Name"), computerId, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (matches is not { Count: > 0 })
             {
                 return new SeatPoolMutationResult(false, MutationFailureReason.NodeNotFound, $"No seat for {computerId} is in the pool.");
             }
 
-            document.Nodes = kept;
-            SeatPoolXml.Write(xmlPath, document);
+            matches.Remove();
+            xml.Save(xmlPath);
             return new SeatPoolMutationResult(true, MutationFailureReason.None, null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -3,7 +3,10 @@ using ZENRATOR.Qlm.PublicClient.Telemetry;
 
 namespace ZENRATOR.NetworkLicenseManager.Core.Telemetry;
 
-/// <summary>Writes each analytics event as a log row, so it reaches the log file and the submission buffer.</summary>
+/// <summary>
+/// Writes each analytics event as a log row, its attributes as key=value pairs in the message, so
+/// they reach the log file and the submission buffer.
+/// </summary>
 internal sealed class LogAnalyticsEmitter : IAnalyticsEmitter
 {
     private readonly ILogger<LogAnalyticsEmitter> _logger;
@@ -12,10 +15,8 @@ internal sealed class LogAnalyticsEmitter : IAnalyticsEmitter
 
     public Task EmitAsync(string kind, IReadOnlyDictionary<string, string> attributes, CancellationToken ct = default)
     {
-        using (_logger.BeginScope(attributes.Select(a => new KeyValuePair<string, object?>(a.Key, a.Value)).ToList()))
-        {
-            _logger.LogInformation(new EventId(0, "ANALYTICS"), "Analytics event {Kind}", kind);
-        }
+        var pairs = string.Join(' ', attributes.Select(a => $"{a.Key}={a.Value}"));
+        _logger.LogInformation(new EventId(0, "ANALYTICS"), "Analytics event {Kind} {Attributes}", kind, pairs);
 
         return Task.CompletedTask;
     }

@@ -16,6 +16,9 @@ public static class NwProgramDataPaths
     /// <summary>Stamped once this install has registered with the log-ingestion service.</summary>
     public static string FirstContactMarkerPath => Path.Combine(Root, "logs-first-contact.marker");
 
+    /// <summary>The per-install seed this install registered with the log-ingestion service.</summary>
+    public static string InstallSeedPath => Path.Combine(Root, "logs-install-seed");
+
     /// <summary>Stamped once the legacy NetworkSettings.xml import has run.</summary>
     public static string LegacyMigratedMarkerPath => Path.Combine(Root, "legacy-migrated.marker");
 
