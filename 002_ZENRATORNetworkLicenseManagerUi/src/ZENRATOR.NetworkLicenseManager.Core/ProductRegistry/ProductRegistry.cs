@@ -8,11 +8,11 @@ public sealed record ProductDescriptor(int ProductID, string ProductName, string
 /// <summary>Looks up the products the NLM knows.</summary>
 public interface IProductRegistry
 {
-    bool TryGetByProductId(int productId, [NotNullWhen(true)] out ProductDescriptor? descriptor);
+    bool TryGetByProductId(int productId, [MaybeNullWhen(false)] out ProductDescriptor descriptor);
 
-    bool TryGetByProductKeyPrefix(string prefix, [NotNullWhen(true)] out ProductDescriptor? descriptor);
+    bool TryGetByProductKeyPrefix(string prefix, [MaybeNullWhen(false)] out ProductDescriptor descriptor);
 
-    bool TryGetByName(string productName, [NotNullWhen(true)] out ProductDescriptor? descriptor);
+    bool TryGetByName(string productName, [MaybeNullWhen(false)] out ProductDescriptor descriptor);
 }
 
 /// <summary>The ZENRATOR network-licensed products.</summary>
@@ -27,12 +27,12 @@ internal sealed class DefaultProductRegistry : IProductRegistry
         new(6, "Site Leveller", "SiteLeveller"),
     };
 
-    public bool TryGetByProductId(int productId, [NotNullWhen(true)] out ProductDescriptor? descriptor) =>
+    public bool TryGetByProductId(int productId, [MaybeNullWhen(false)] out ProductDescriptor descriptor) =>
         (descriptor = Products.FirstOrDefault(p => p.ProductID == productId)) is not null;
 
-    public bool TryGetByProductKeyPrefix(string prefix, [NotNullWhen(true)] out ProductDescriptor? descriptor) =>
+    public bool TryGetByProductKeyPrefix(string prefix, [MaybeNullWhen(false)] out ProductDescriptor descriptor) =>
         (descriptor = Products.FirstOrDefault(p => string.Equals(p.ProductKeyPrefix, prefix, StringComparison.OrdinalIgnoreCase))) is not null;
 
-    public bool TryGetByName(string productName, [NotNullWhen(true)] out ProductDescriptor? descriptor) =>
+    public bool TryGetByName(string productName, [MaybeNullWhen(false)] out ProductDescriptor descriptor) =>
         (descriptor = Products.FirstOrDefault(p => string.Equals(p.ProductName, productName?.Trim(), StringComparison.OrdinalIgnoreCase))) is not null;
 }

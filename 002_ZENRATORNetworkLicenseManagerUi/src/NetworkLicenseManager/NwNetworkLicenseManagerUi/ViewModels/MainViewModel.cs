@@ -73,6 +73,8 @@ internal sealed partial class MainViewModel : ObservableObject
     /// <param name="e">Whether the activation succeeded.</param>
     private void OnActivationCompleted(object? sender, ActivationCompletedEventArgs e)
     {
+        // Every attempt, failed or successful, is the Settings view's last activation attempt.
+        Settings.RecordActivationAttempt(DateTimeOffset.Now);
         if (!e.Success)
         {
             return;
