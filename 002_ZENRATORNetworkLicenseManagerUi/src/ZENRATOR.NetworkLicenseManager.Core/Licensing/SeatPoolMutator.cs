@@ -35,16 +35,20 @@ internal sealed class SeatPoolMutator : ISeatPoolMutator
 {
     private static readonly SemaphoreSlim WriteGate = new(1, 1);
 
-    public async Task<SeatPoolReadResult> ReadSnapshotAsync(string xmlPath, CancellationToken ct)
+    public async Task<SeatPoolReadResult> ReadSnapshotAsync(string xmlPath, CancellationToken ct) =>
+        (await ReadAsync(xmlPath, ct).ConfigureAwait(false)).Result;
+
+    /// <summary>Reads the file once: the snapshot, and the bytes it was taken from (null when the read failed).</summary>
+    private static async Task<(SeatPoolReadResult Result, byte[]? Bytes)> ReadAsync(string xmlPath, CancellationToken ct)
     {
         try
         {
             var bytes = await File.ReadAllBytesAsync(xmlPath, ct).ConfigureAwait(false);
-            return new SeatPoolReadResult(true, new SeatPoolSnapshot(SeatPoolXml.Hash(bytes), SeatPoolXml.Parse(bytes)), null);
+            return (new SeatPoolReadResult(true, new SeatPoolSnapshot(SeatPoolXml.Hash(bytes), SeatPoolXml.Parse(bytes)), null), bytes);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
-            return new SeatPoolReadResult(false, null, $"Could not read the seat-pool file {xmlPath}: {ex.Message}");
+            return (new SeatPoolReadResult(false, null, $"Could not read the seat-pool file {xmlPath}: {ex.Message}"), null);
         }
     }
 
@@ -53,7 +57,7 @@ internal sealed class SeatPoolMutator : ISeatPoolMutator
         await WriteGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var read = await ReadSnapshotAsync(xmlPath, ct).ConfigureAwait(false);
+            var (read, bytes) = await ReadAsync(xmlPath, ct).ConfigureAwait(false);
             if (read.Snapshot is null)
             {
                 return new SeatPoolMutationResult(false, MutationFailureReason.IoError, read.ErrorMessage);
@@ -64,8 +68,8 @@ internal sealed class SeatPoolMutator : ISeatPoolMutator
                 return new SeatPoolMutationResult(false, MutationFailureReason.ContentHashMismatch, "The seat-pool file changed since it was read.");
             }
 
-            // Remove the node(s) from the file's own XML, so what the model does not hold is kept.
-            var xml = XDocument.Load(xmlPath);
+            // Remove the node(s) from the bytes whose hash was checked, so what the model does not hold is kept.
+            var xml = XDocument.Load(new MemoryStream(bytes!));
             var matches = xml.Root?.Element("Nodes")?.Elements("Node")
                 .Where(n => string.Equals((string?)n.Attribute("Name"), computerId, StringComparison.OrdinalIgnoreCase))
                 .ToList();
