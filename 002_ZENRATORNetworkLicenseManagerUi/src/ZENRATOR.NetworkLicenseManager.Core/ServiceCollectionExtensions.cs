@@ -23,10 +23,11 @@ public static class ServiceCollectionExtensions
     private const string DefaultEncryptionKey = "ZENRATOR-NLM";
 
     /// <summary>
-    /// Registers the NLM core: the licence server client (address from the options, else
-    /// <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>, else <c>ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL</c>; key from
-    /// <c>ZENRATOR_QLM_ENCRYPTION_KEY</c>), the WMI computer id, the log transport (ingestion address from <c>ZENRATOR_INGEST_BASE_URL</c>), the
-    /// QLM version client and the activation, seat-pool, registry, link and analytics services.
+    /// Registers the NLM core: the licence server client (address from the options, else as
+    /// <c>AddZenratorQlmPublicClient</c> resolves it: <c>ZENRATOR_QLM_PUBLIC_BASE_URL</c>, then
+    /// <c>ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL</c>, then its default; key from
+    /// <c>ZENRATOR_QLM_ENCRYPTION_KEY</c>), the WMI computer id, the log transport (ingestion address
+    /// from <c>ZENRATOR_INGEST_BASE_URL</c>), the QLM version client and the activation, seat-pool, registry, link and analytics services.
     /// </summary>
     public static IServiceCollection AddNetworkLicenseActivator(
         this IServiceCollection services,
@@ -37,22 +38,25 @@ public static class ServiceCollectionExtensions
 
         var options = new NetworkLicenseManagerOptions();
         configure(options);
-        if (string.IsNullOrWhiteSpace(options.QlmPublicBaseAddress))
-        {
-            options.QlmPublicBaseAddress = Setting("ZENRATOR_QLM_PUBLIC_BASE_URL")
-                ?? Setting("ZENRATOR_QLM_PUBLIC_LEGACY_BASE_URL")
-                ?? PublicClientOptions.Default.ToString();
-        }
 
         services.AddLogging();
         services.AddSingleton<IOptions<NetworkLicenseManagerOptions>>(Options.Create(options));
 
         services.TryAddSingleton<IAnalyticsEmitter, LogAnalyticsEmitter>();
+        PublicClientOptions? client = null;
         services.AddZenratorQlmPublicClient(o =>
         {
-            o.BaseAddress = new Uri(options.QlmPublicBaseAddress);
+            client = o;
+            if (!string.IsNullOrWhiteSpace(options.QlmPublicBaseAddress))
+            {
+                o.BaseAddress = new Uri(options.QlmPublicBaseAddress);
+            }
+
             o.UseEncryptionKey(Setting("ZENRATOR_QLM_ENCRYPTION_KEY") ?? DefaultEncryptionKey);
         });
+
+        // AddZenratorQlmPublicClient has resolved an unset address from its settings or its default.
+        options.QlmPublicBaseAddress = client!.BaseAddress!.ToString();
         services.AddZenratorQlmPublicClientWmiComputerIdProvider();
 
         var transport = new LicensingTransportOptions { BufferDirectory = NwProgramDataPaths.LogBufferDirectory };
