@@ -1,14 +1,13 @@
-using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ZENRATOR.Analytics.Client;
-using ZENRATOR.Licensing.Transport;
 using ZENRATOR.NetworkLicenseManager.Core;
 using ZENRATOR.NetworkLicenseManager.Core.Activation;
 using ZENRATOR.NetworkLicenseManager.Core.Licensing;
 using ZENRATOR.NetworkLicenseManager.Core.Telemetry;
 using ZENRATOR.NetworkLicenseManager.Core.Web;
 using ZENRATOR.NetworkLicenseManager.ProductRegistry;
+using ZENRATOR.Tests.Ui;
 
 namespace ZENRATOR.Tests.Core;
 
@@ -198,7 +197,7 @@ public sealed class CoreTests : IDisposable
         var row = Assert.Single(host.Log.Rows, r => r.EventName == "ANALYTICS");
         Assert.Equal(LogLevel.Information, row.Level);
         var message = Assert.Single(
-            host.Get<SubmissionBuffer>().PeekBatch(100).Select(b => JsonDocument.Parse(b.Json).RootElement.GetProperty("message").GetString()!),
+            SettingsAndLoggingTests.Buffered(host).Select(r => r.GetProperty("message").GetString()!),
             m => m.StartsWith("ANALYTICS | ", StringComparison.Ordinal));
         Assert.Contains("event=seat_released", message);
         Assert.Contains("product_id=2", message);

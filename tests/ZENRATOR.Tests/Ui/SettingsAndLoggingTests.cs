@@ -11,7 +11,7 @@ namespace ZENRATOR.Tests.Ui;
 
 public sealed class SettingsAndLoggingTests
 {
-    private static List<JsonElement> Buffered(NlmHost host) =>
+    internal static List<JsonElement> Buffered(NlmHost host) =>
         host.Get<SubmissionBuffer>().PeekBatch(1000).Select(b => JsonDocument.Parse(b.Json).RootElement).ToList();
 
     [Fact]
