@@ -27,7 +27,7 @@ public partial class ActivationWindow : MetroWindow
     private void OnCompleted(object? sender, ActivationCompletedEventArgs e)
     {
         ActivationSucceeded = e.Success;
-        if (e.Success)
+        if (!e.Success)
         {
             return;
         }
