@@ -144,6 +144,13 @@ public sealed class PublicClientTests
 
         var badJson = await Assert.ThrowsAsync<PublicClientHttpException>(() => client.PublishFloatingLicenseLocationAsync("KEY", "C:\\pool.xml"));
         Assert.StartsWith("Failed to parse response JSON", badJson.Message);
+
+        // A body still arriving is read in full before the response is disposed.
+        var body = new System.IO.Pipelines.Pipe();
+        var pending = QlmPublicClientHttp.ReadAllAndDispose(new HttpResponseMessage { Content = new StreamContent(body.Reader.AsStream()) });
+        await body.Writer.WriteAsync(Encoding.UTF8.GetBytes("late body"));
+        await body.Writer.CompleteAsync();
+        await pending;
     }
 
     [Fact]

@@ -385,10 +385,11 @@ public sealed class QlmPublicClientHttp : IQlmPublicClient
         return sb.ToString();
     }
 
-    internal static Task ReadAllAndDispose(HttpResponseMessage response)
+    internal static async Task ReadAllAndDispose(HttpResponseMessage response)
     {
-        var task = ReadBodyAsync(response, CancellationToken.None);
-        response.Dispose();
-        return task;
+        using (response)
+        {
+            await ReadBodyAsync(response, CancellationToken.None).ConfigureAwait(false);
+        }
     }
 }
