@@ -10,7 +10,7 @@ namespace ZENRATOR.NetworkLicenseManager.Ui;
 /// Public seam the hosting repository (acad-zenrator-ribbon) calls to launch the embedded NLM
 /// activation window. Resolves the same DI graph as <see cref="System.Windows.Application.OnStartup"/>
 /// — wires the embedded file logger, instantiates the activation viewmodel, presents the
-/// modal. The config-push hook is owned by acad-zenrator-ribbon and is NOT invoked here —
+/// modal. The config-push hook is owned by acad-zenrator-ribbon and is NOT invoked here —
 /// the caller owns when config emission fires.
 /// </summary>
 public static class NetworkLicenseActivator

@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 
 namespace ZENRATOR.NetworkLicenseManager.Ui.Services;
 
-/// <summary>v29.0.0 — see <see cref="IConsentRibbonStateStore"/>.</summary>
+/// <summary>JSON-file <see cref="IConsentRibbonStateStore"/>.</summary>
 internal sealed class ConsentRibbonStateStore : IConsentRibbonStateStore
 {
     private static readonly JsonSerializerOptions JsonOpts = new()

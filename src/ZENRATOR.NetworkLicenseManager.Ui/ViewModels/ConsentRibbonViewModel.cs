@@ -5,9 +5,9 @@ using ZENRATOR.NetworkLicenseManager.Ui.Services;
 namespace ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 
 /// <summary>
-///     Backs the informational consent ribbon shown when community telemetry is enabled (ZENRATOR-0188).
+///     Backs the informational consent ribbon shown when community telemetry is enabled.
 ///     Show/hide is driven by the persisted dismissal flag; the dismiss and settings-link actions persist
-///     state or route through the host window. The dismissal copy version is a constant (§3.3.1) — bump it when
+///     state or route through the host window. The dismissal copy version is a constant — bump it when
 ///     the copy changes materially.
 /// </summary>
 internal sealed partial class ConsentRibbonViewModel : ObservableObject
@@ -51,11 +51,11 @@ internal sealed partial class ConsentRibbonViewModel : ObservableObject
     [ObservableProperty]
     private bool _isVisible;
 
-    /// <summary>Opens the Settings window (ZENRATOR-0188).</summary>
+    /// <summary>Opens the Settings window.</summary>
     [RelayCommand]
     private void OpenSettingsLink() => _openSettings?.Invoke();
 
-    /// <summary>Records the dismissal for the current copy version and hides the ribbon (ZENRATOR-0188).</summary>
+    /// <summary>Records the dismissal for the current copy version and hides the ribbon.</summary>
     [RelayCommand]
     private void Dismiss()
     {

@@ -9,14 +9,14 @@ namespace ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 /// </summary>
 internal sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>Window title shown on the title bar, with the product version (ZENRATOR-0197).</summary>
+    /// <summary>Window title shown on the title bar, with the product version.</summary>
     public string WindowTitle { get; } = $"ZENRATOR Network License Manager {NwVersionInfo.DisplayVersion}";
 
     /// <summary>
     ///     Creates the shell and wires tab navigation. The shell opens on the Products view when there is
-    ///     already activated inventory (US-002 AC1), otherwise on the Activation view (AC2). A completed
-    ///     activation (ZENRATOR-0148) therefore supersedes the Activation tab: the inventory is refreshed and the
-    ///     shell moves to Products so the user sees the newly activated/replaced licences (US-002 AC3).
+    ///     already activated inventory, otherwise on the Activation view. A completed
+    ///     activation therefore supersedes the Activation tab: the inventory is refreshed and the
+    ///     shell moves to Products so the user sees the newly activated/replaced licences.
     /// </summary>
     /// <param name="activation">The Activation tab view model.</param>
     /// <param name="products">The Products tab view model.</param>
@@ -31,7 +31,7 @@ internal sealed partial class MainViewModel : ObservableObject
         Products = products;
         Settings = settings;
 
-        // US-002 AC1/AC2: open on Products when there is activated inventory, otherwise on Activation.
+        // Open on Products when there is activated inventory, otherwise on Activation.
         if (products.IsEmpty)
         {
             CurrentView = ShellView.Activation;
@@ -66,7 +66,7 @@ internal sealed partial class MainViewModel : ObservableObject
 
     /// <summary>
     ///     Reacts to a terminal activation outcome. On success the inventory (Products tab) is refreshed and the
-    ///     shell moves to Products so the replaced/activated licences are shown straight away (US-002 AC3); on a
+    ///     shell moves to Products so the replaced/activated licences are shown straight away; on a
     ///     failed activation the current view is left untouched. Subscribed in the constructor.
     /// </summary>
     /// <param name="sender">The event source (the Activation tab view model); unused.</param>
