@@ -1,7 +1,7 @@
 namespace ZENRATOR.Licensing.Transport;
 
 /// <summary>
-/// Options for <see cref="ILicensingTransport"/>. Bound from configuration section
+/// Options for <see cref="LogsClient"/> and <see cref="SubmissionBuffer"/>. Bound from configuration section
 /// <c>LicensingTransport</c> (host applications map this section in their own config).
 /// </summary>
 public sealed class LicensingTransportOptions
@@ -17,7 +17,7 @@ public sealed class LicensingTransportOptions
     public System.TimeSpan HttpTimeout { get; set; } = System.TimeSpan.FromSeconds(45);
 
     /// <summary>
-    /// On-disk root for the event buffer + drain log. See <see cref="IDiskBufferStore"/>.
+    /// On-disk root for the event buffer + drain log. See <see cref="SubmissionBuffer"/>.
     /// Host applications SHOULD set this to a directory under their own persistence root so
     /// buffered events survive across process restarts.
     /// </summary>

@@ -6,7 +6,7 @@ namespace ZENRATOR.Licensing.Transport;
 
 /// <summary>
 /// Builds the canonical <c>event_record</c> JSON string from a payload + caller context.
-/// Isolates the canonical-shape assembly so it can be reused across the <c>ILogTransport</c>
+/// Isolates the canonical-shape assembly so it can be reused across the log transport
 /// surface without duplicating envelope-construction logic.
 /// </summary>
 public sealed class LogEventRecordBuilder
@@ -30,8 +30,7 @@ public sealed class LogEventRecordBuilder
     /// <param name="message">Already-composed final message string.</param>
     /// <param name="capturedAtUtc">UTC ISO-8601 timestamp when the event was captured.</param>
     /// <param name="context">Caller-supplied context block; enriched with the CAD platform.</param>
-    /// <returns>Canonical JSON string ready for <see cref="ILicensingTransport.QueueLog"/> /
-    /// <see cref="ILicensingTransport.Post"/>.</returns>
+    /// <returns>Canonical JSON string ready for <see cref="SubmissionBuffer.Append"/>.</returns>
     public string BuildEventRecord(string logLevel, string logCategory, string message, string capturedAtUtc, object? context)
     {
         var eventId = System.Guid.NewGuid().ToString("D");

@@ -4,7 +4,7 @@ using ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 namespace ZENRATOR.NetworkLicenseManager.Ui;
 
 /// <summary>
-/// Subscribes to <see cref="ActivationViewModel.ActivationCompleted"/> and
+/// Subscribes to <see cref="ActivationTabViewModel.Completed"/> and
 /// translates the outcome into an exit code: 0 when the seat pool was
 /// persisted, non-zero otherwise. A failure event after an earlier success
 /// does NOT clear the flag, so the exit code reflects whether ANY persist

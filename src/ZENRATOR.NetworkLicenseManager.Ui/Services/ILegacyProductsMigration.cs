@@ -11,7 +11,7 @@ public interface ILegacyProductsMigration
     void Run();
 
     /// <summary>
-    /// Imports legacy products on demand. Returns the number of ProductRegistry entries after the scan.
+    /// Imports legacy products on demand. Returns the number of newly imported entries.
     /// </summary>
     int Rescan();
 }

@@ -142,7 +142,7 @@ internal sealed class LegacyNetworkSettingsMigration : ILegacyProductsMigration
             {
                 continue;
             }
-            IEnumerable<(string Path, int ProductId)> entries;
+            IEnumerable<(string Path, int ProductOrdinal)> entries;
             try
             {
                 entries = ReadOnPremisePaths(file).ToList();
@@ -195,7 +195,7 @@ internal sealed class LegacyNetworkSettingsMigration : ILegacyProductsMigration
     /// <c>(filePath, productOrdinal)</c> pair: each non-blank <c>value</c> element whose
     /// <c>Product</c> attribute parses as an integer. Other elements are dropped silently.
     /// </summary>
-    private static IEnumerable<(string Path, int ProductId)> ReadOnPremisePaths(string file)
+    private static IEnumerable<(string Path, int ProductOrdinal)> ReadOnPremisePaths(string file)
     {
         var readerSettings = new XmlReaderSettings
         {
@@ -267,7 +267,7 @@ internal sealed class LegacyNetworkSettingsMigration : ILegacyProductsMigration
     // Legacy candidate-location catalogue:
     //   A) each installed Network License Manager Uninstall key's InstallLocation
     //   B) the .exe directory + the working directory + Desktop + Documents
-    //   each probed as <dir>\CSA\NetworkSettings.xml; Desktop / Documents also as <dir>\NetworkSettings.xml
+    //   each probed as <dir>\ZENRATOR\NetworkSettings.xml; Desktop / Documents also as <dir>\NetworkSettings.xml
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string UninstallKeyWow = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string LegacyDisplayNameNeedle = "Network License Manager";

@@ -477,7 +477,7 @@ internal sealed class ConfirmReleaseEventArgs : EventArgs
 
 /// <summary>
 /// Event args for
-/// <see cref="NetworkProductRowViewModel.ExternalSeatPoolChangeDetected"/>.
+/// <see cref="NetworkProductRowViewModel.DriftDetected"/>.
 /// Carries the <c>Name</c> attribute of the node the user acted on so
 /// the subscriber can format a message that names the affected seat.
 /// </summary>
@@ -491,7 +491,7 @@ internal sealed class SeatPoolDriftEventArgs : EventArgs
 }
 
 /// <summary>
-/// Event args for <see cref="NetworkProductRowViewModel.NodeGone"/>.
+/// Event args for <see cref="NetworkProductRowViewModel.NodeAlreadyGone"/>.
 /// Carries the <c>Name</c> attribute of the node that is no longer in the pool.
 /// </summary>
 internal sealed class SeatNodeGoneEventArgs : EventArgs
@@ -504,7 +504,7 @@ internal sealed class SeatNodeGoneEventArgs : EventArgs
 }
 
 /// <summary>
-/// Event args for <see cref="NetworkProductRowViewModel.ErrorRaised"/>.
+/// Event args for <see cref="NetworkProductRowViewModel.SeatPoolError"/>.
 /// Carries a human-readable error message.
 /// </summary>
 internal sealed class SeatPoolErrorEventArgs : EventArgs

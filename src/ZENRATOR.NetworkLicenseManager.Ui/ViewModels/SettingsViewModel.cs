@@ -16,7 +16,7 @@ namespace ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 
 /// <summary>
 /// Settings / Diagnostics tab. Bundles the small read-only signals support
-/// asks for first: this install's hashed compute id, the configured QLM
+/// asks for first: this install's hashed computer id, the configured QLM
 /// server, last contact / activation attempt, and a one-click clipboard
 /// export of the diagnostics blob.
 /// </summary>
