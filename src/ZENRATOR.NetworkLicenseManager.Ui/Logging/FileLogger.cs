@@ -67,7 +67,7 @@ internal sealed class FileLogger : ILogger
             }
         }
 
-        var line = LogGrammar.FormatLine(DateTime.UtcNow.ToString("O"), logLevel, _component, eventId.Name, message!, props);
+        var line = LogGrammar.FormatLine(DateTime.UtcNow.ToString("O"), logLevel, _component, eventId.Name, message, props);
         if (exception is not null)
         {
             line += $"{Environment.NewLine}{exception}";

@@ -129,7 +129,7 @@ internal sealed class LogSubmissionLifecycleService
 
             var registered = await _logsClient.RegisterInstallAsync(
                 activationKey ?? string.Empty,
-                String.Empty,
+                string.Empty,
                 ct).ConfigureAwait(false);
 
             if (registered)

@@ -231,7 +231,7 @@ internal sealed class LegacyNetworkSettingsMigration : ILegacyProductsMigration
         try
         {
             var doc = _seatPoolReader.Read(xmlPath);
-            return ((int)doc.MajorVersion, (int)doc.MinorVersion);
+            return (doc.MajorVersion, doc.MinorVersion);
         }
         catch (Exception ex)
         {

@@ -225,7 +225,7 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(context.TargetXmlPath))
         {
             var folder = Path.GetDirectoryName(context.TargetXmlPath);
-            OutputDirectory = string.IsNullOrWhiteSpace(folder) ? string.Empty : folder!;
+            OutputDirectory = string.IsNullOrWhiteSpace(folder) ? string.Empty : folder;
         }
 
         if (!string.IsNullOrWhiteSpace(context.ProductName) &&
@@ -252,7 +252,7 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
         var folder = _filePicker.PickSeatPoolSaveFolder(OutputDirectory);
         if (!string.IsNullOrWhiteSpace(folder))
         {
-            OutputDirectory = folder!;
+            OutputDirectory = folder;
         }
     }
 
@@ -454,13 +454,13 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
                 return new KeyValidationResult(false, 0, null, 0, 0, 0, null, null, ValidationMessage);
             }
 
-            lookup = read.ActivationKey!;
+            lookup = read.ActivationKey;
             _isReactivationFlow = true; // Re-activation: rewrite existing pool with fresh bind.
 
             // Default the output folder to the source dir so the user can
             // overwrite-in-place without navigating a file picker.
             var sourceDir = Path.GetDirectoryName(path);
-            OutputDirectory = string.IsNullOrWhiteSpace(sourceDir) ? string.Empty : sourceDir!;
+            OutputDirectory = string.IsNullOrWhiteSpace(sourceDir) ? string.Empty : sourceDir;
         }
         else if (Kind == InputKind.Key)
         {
@@ -626,7 +626,7 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
             var folder = Path.GetDirectoryName(value);
             if (!string.IsNullOrWhiteSpace(folder) && !string.Equals(folder, value, StringComparison.Ordinal))
             {
-                OutputDirectory = folder!;
+                OutputDirectory = folder;
                 return;
             }
         }

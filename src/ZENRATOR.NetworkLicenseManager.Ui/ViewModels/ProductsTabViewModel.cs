@@ -213,7 +213,7 @@ internal sealed partial class ProductsTabViewModel : ObservableObject
 
         if (!string.IsNullOrWhiteSpace(_session.ParentSessionId))
         {
-            scope["parent_session_id"] = _session.ParentSessionId!;
+            scope["parent_session_id"] = _session.ParentSessionId;
         }
 
         return _logger.BeginScope(scope);
@@ -290,8 +290,8 @@ internal sealed partial class ProductsTabViewModel : ObservableObject
             // is inferred from the file name.
             ProductId: 0,
             ProductName: InferProductName(xmlPath),
-            MajorVersion: (int)document.MajorVersion,
-            MinorVersion: (int)document.MinorVersion,
+            MajorVersion: document.MajorVersion,
+            MinorVersion: document.MinorVersion,
             LastActivatedAt: DateTimeOffset.Now);
 
         _historyStore.Add(entry);
@@ -328,7 +328,7 @@ internal sealed partial class ProductsTabViewModel : ObservableObject
         // existing floating XMLs.
         if (target is null && !string.IsNullOrWhiteSpace(activationKey))
         {
-            target = FindRowByActivationKey(activationKey!);
+            target = FindRowByActivationKey(activationKey);
         }
 
         if (target is null)

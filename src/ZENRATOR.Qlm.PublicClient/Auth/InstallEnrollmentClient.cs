@@ -212,7 +212,7 @@ namespace ZENRATOR.Qlm.PublicClient.Auth
                     || response.StatusCode == HttpStatusCode.BadRequest
                     || response.StatusCode == HttpStatusCode.Forbidden
                     || response.StatusCode == HttpStatusCode.Conflict
-                    || response.StatusCode == (HttpStatusCode)429
+                    || response.StatusCode == HttpStatusCode.TooManyRequests
                     || response.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
                     return EnrollmentOutcome.Failure(failureCode, (int)response.StatusCode, retryAfter);

@@ -101,10 +101,10 @@ namespace ZENRATOR.Qlm.PublicClient.Auth
                         _buildProvenance,
                         _stampLegacyLmVersion);
 
-            UnlicensedStampResult stamp = headerSet.StampHeaders(request!);
-            RecordGaps(request!, stamp);
+            UnlicensedStampResult stamp = headerSet.StampHeaders(request);
+            RecordGaps(request, stamp);
 
-            return base.SendAsync(request!, cancellationToken);
+            return base.SendAsync(request, cancellationToken);
         }
 
         // Only a missing ComputerId is logged as an error; the other gaps are logged at debug level.

@@ -317,7 +317,7 @@ public sealed class QlmPublicClientHttp : IQlmPublicClient
     {
         var rawBody = await ReadBodyAsync(response, ct).ConfigureAwait(false);
 
-        if (response.StatusCode == (HttpStatusCode)429)
+        if (response.StatusCode == HttpStatusCode.TooManyRequests)
         {
             var retryAfter = response.Headers.RetryAfter?.ToString();
             var detail = retryAfter != null
