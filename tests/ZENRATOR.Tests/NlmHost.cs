@@ -13,8 +13,10 @@ namespace ZENRATOR.Tests;
 public sealed class NlmHost : IDisposable
 {
     /// <param name="root">The data folder of an earlier host, to start the program again on it.</param>
-    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null, Action<IServiceCollection>? before = null, string? root = null)
+    /// <param name="licence">The licence server's answer; by default every request is refused.</param>
+    public NlmHost(Func<RecordedRequest, Reply>? ingestion = null, Action<IServiceCollection>? before = null, string? root = null, Func<RecordedRequest, Reply>? licence = null)
     {
+        LicenceServer = new LoopbackServer(licence);
         Root = root ?? Directory.CreateTempSubdirectory("zenrator-nlm-").FullName;
         NwProgramDataPaths.Root = Root;
         Ingestion = new LoopbackServer(ingestion ?? (_ => new Reply(200)));
@@ -33,7 +35,7 @@ public sealed class NlmHost : IDisposable
 
     public string Root { get; }
 
-    public LoopbackServer LicenceServer { get; } = new();
+    public LoopbackServer LicenceServer { get; }
 
     public LoopbackServer Ingestion { get; }
 

@@ -491,14 +491,19 @@ internal sealed partial class ActivationTabViewModel : ObservableObject
         try
         {
             result = await _validator.ValidateAsync(lookup, ct).ConfigureAwait(true);
+            ct.ThrowIfCancellationRequested(); // A result that lands after the cancel is stale.
         }
         catch (OperationCanceledException)
         {
             // A newer input change cancels the in-flight validation. Roll back
-            // the visible state so the input re-renders as Ready, then re-raise
-            // so the caller unwinds cleanly.
-            State = InputState.Ready;
-            ValidationMessage = null;
+            // the visible state so the input re-renders as Ready, unless the
+            // newer input has already set its own, then re-raise so the caller
+            // unwinds cleanly.
+            if (State == InputState.Validating)
+            {
+                State = InputState.Ready;
+                ValidationMessage = null;
+            }
             throw;
         }
 

@@ -83,4 +83,23 @@ public sealed class ShellAndActivationTests : IDisposable
         Assert.Contains("\"activationKey\":\"AAAAABBBBBCCCCCDDDDDEEEEEF\"", request.Body);
         Assert.Equal(_host.Get<NwSessionContext>().SessionId, request.Headers["X-ZENRATOR-Session-Id"]);
     }
+
+    [Fact]
+    public async Task Clearing_the_input_while_its_key_is_being_validated_leaves_the_box_empty()
+    {
+        var answer = new TaskCompletionSource();
+        using var host = new NlmHost(licence: r => { answer.Task.Wait(); return LoopbackServer.Refuse(r); });
+        var tab = host.Get<ActivationTabViewModel>();
+        using var cancel = new CancellationTokenSource();
+        tab.Input = "AAAAA-BBBBB-CCCCC-DDDDD-EEEEE-F";
+        var validation = tab.ValidateAsync(cancel.Token);
+        Assert.Equal(InputState.Validating, tab.State);
+
+        tab.Input = "";
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => validation);
+        answer.SetResult();
+
+        Assert.Equal(InputState.Empty, tab.State);
+    }
 }
