@@ -314,6 +314,11 @@ internal sealed partial class NetworkProductRowViewModel : ObservableObject, IDi
         }
 
         await RefreshSeatsAsync(ct).ConfigureAwait(true);
+        if (_disposed || !IsSeatsExpanded)
+        {
+            return; // Torn down while reading; the next expand loads again.
+        }
+
         _seatsLoaded = true;
         AttachWatcher();
     }

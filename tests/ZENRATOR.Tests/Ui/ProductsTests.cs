@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ZENRATOR.NetworkLicenseManager.Core.Licensing;
 using ZENRATOR.NetworkLicenseManager.Ui.Services;
 using ZENRATOR.NetworkLicenseManager.Ui.ViewModels;
 using ZENRATOR.Qlm.Contracts.Providers;
@@ -11,7 +12,11 @@ public sealed class ProductsTests : IDisposable
     private readonly PickedFile _picker = new();
     private readonly NlmHost _host;
 
-    public ProductsTests() => _host = new NlmHost(before: s => s.AddSingleton<IFilePickerService>(_picker));
+    private int _watchersAttached;
+
+    public ProductsTests() => _host = new NlmHost(before: s => s
+        .AddSingleton<IFilePickerService>(_picker)
+        .AddSingleton<Func<ISeatPoolFileWatcher>>(() => { _watchersAttached++; return new SeatPoolFileWatcher(); }));
 
     public void Dispose() => _host.Dispose();
 
@@ -112,6 +117,19 @@ public sealed class ProductsTests : IDisposable
         var release = Assert.Single(_host.Log.Rows, r => r.EventName == "ANALYTICS");
         Assert.Contains("is_current_machine=false", release.Message);
         Assert.Contains("seats_remaining=1", release.Message);
+    }
+
+    [Fact]
+    public async Task Collapsing_before_the_seats_are_read_leaves_no_watcher_attached()
+    {
+        var row = Row();
+
+        row.IsSeatsExpanded = true;
+        row.IsSeatsExpanded = false;
+        await NlmHost.Until(() => row.Seats.Count == 2);
+        await Task.Delay(100);
+
+        Assert.Equal(0, _watchersAttached);
     }
 
     [Fact]
