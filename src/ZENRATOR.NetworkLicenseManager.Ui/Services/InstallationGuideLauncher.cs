@@ -63,7 +63,8 @@ internal sealed class InstallationGuideLauncher : IInstallationGuideLauncher
     private static bool OpenViaShell(string url)
     {
         var startInfo = new ProcessStartInfo(url) { UseShellExecute = true };
+        // No process comes back when the shell hands the link to a browser that is already running.
         using var process = Process.Start(startInfo);
-        return process is not null;
+        return true;
     }
 }
