@@ -49,11 +49,13 @@ public sealed class QlmPublicClientHttp : IQlmPublicClient
 
     /// <summary>
     /// Read pipeline = 3 retries (250ms, 1s, 4s) on transient HTTP errors, wrapped around a
-    /// per-attempt 30s timeout so each retry attempt gets a fresh budget.
+    /// per-attempt 30s timeout so each retry attempt gets a fresh budget. The response of a failed
+    /// attempt is disposed before the next one, so its connection is not held.
     /// </summary>
     private static readonly IAsyncPolicy<HttpResponseMessage> ReadPipeline = Policy.WrapAsync<HttpResponseMessage>(
         HttpPolicyExtensions.HandleTransientHttpError()
-            .WaitAndRetryAsync(3, attempt => TimeSpan.FromMilliseconds(250d * Math.Pow(4d, attempt - 1))),
+            .WaitAndRetryAsync(3, attempt => TimeSpan.FromMilliseconds(250d * Math.Pow(4d, attempt - 1)),
+                (outcome, _) => outcome.Result?.Dispose()),
         Policy.TimeoutAsync<HttpResponseMessage>(ReadAttemptTimeout, TimeoutStrategy.Pessimistic));
 
     /// <summary>

@@ -162,11 +162,15 @@ public sealed class PublicClientTests
             if (first) { first = false; return new Reply(503, "busy"); }
             return LoopbackServer.Refuse(r);
         });
-        var client = Client(server, o => o.UseEncryptionKey("secret"));
+        var responses = new List<HttpResponseMessage>();
+        var client = Client(server, o => o.UseEncryptionKey("secret"),
+            s => s.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler(() => new KeptResponses(responses))));
 
         var read = await Assert.ThrowsAsync<PublicClientHttpException>(() => client.GetMaintenanceRenewalDateAsync("KEY"));
         Assert.Equal(HttpStatusCode.Forbidden, read.StatusCode);
         Assert.Equal(2, server.Requests.Count);
+        // The failed attempt's response is disposed before the retry, so its connection is let go.
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => responses[0].Content.ReadAsStringAsync());
 
         first = true;
         var activation = await Assert.ThrowsAsync<PublicClientHttpException>(() => client.ActivateFloatingAsync(new ActivateFloatingRequest("K", "C", 2, 27, 0)));
@@ -224,6 +228,17 @@ public sealed class PublicClientTests
     internal sealed class FixedSeedSource(InstallCredential credential) : IInstallSeedSource
     {
         public Task<InstallCredential> GetAsync(CancellationToken ct) => Task.FromResult(credential);
+    }
+
+    /// <summary>Keeps every response the client receives.</summary>
+    private sealed class KeptResponses(List<HttpResponseMessage> responses) : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            responses.Add(response);
+            return response;
+        }
     }
 
     private sealed class FailingId : IComputerIdProvider
